@@ -1,5 +1,5 @@
 /* Stand-in for Windows' user32.dll and kernel32.dll, built by stubs/host into user32.dll.so and
- * kernel32.dll.so. It holds only the eight functions that src/Common/Screenbg.cs declares.
+ * kernel32.dll.so. It holds only the nine functions that src/Common/Screenbg.cs declares.
  * Windows are the X windows of the display named by DISPLAY: a window's class is its WM_CLASS
  * class, its title its WM_NAME, and "Progman", the desktop window, is the root window. */
 #define _GNU_SOURCE
@@ -164,3 +164,10 @@ int CreateProcess(const char *app, const char *cmdline, void *pa, void *ta, int 
 }
 
 int CloseHandle(long handle) { return 1; }
+
+/* A terminal emulator names its own X window in WINDOWID for the programs it runs; 0 when none. */
+Window GetConsoleWindow(void)
+{
+    const char *id = getenv("WINDOWID");
+    return id ? strtoul(id, NULL, 10) : 0;
+}

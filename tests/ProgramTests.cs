@@ -47,6 +47,15 @@ public class ProgramTests
     [Fact]
     public void SetsTheCameraAsWallpaper()
     {
+        // Another program's console window, which setting the wallpaper leaves shown.
+        using Process console = Process.Start(new ProcessStartInfo("wish")
+        {
+            RedirectStandardInput = true
+        })!;
+        console.StandardInput.Write("toplevel .c -class ConsoleWindowClass; wm title .c console; wm withdraw .");
+        console.StandardInput.Close();
+        Assert.True(SpinWait.SpinUntil(() => ConsoleShown(), 10_000));
+
         string output = Run(Here, "--rtsp", Camera.Replace("camera", "cam\"era"), "--volume", "150");
 
         Assert.Contains("找到ffplay窗口（句柄：", output);
@@ -56,10 +65,12 @@ public class ProgramTests
         {
             string commandLine = File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ');
             Assert.Contains($"-volume 100 {Camera} ", commandLine);
+            Assert.True(ConsoleShown());
         }
         finally
         {
             Process.GetProcessById(pid).Kill();
+            console.Kill();
         }
     }
 
@@ -95,6 +106,21 @@ public class ProgramTests
         Task<string> output = script.StandardOutput.ReadToEndAsync();
         Assert.True(script.WaitForExit(120_000));
         return output.Result;
+    }
+
+    /// <summary>
+    /// Whether the other program's console window is mapped on the display.
+    /// </summary>
+    private static bool ConsoleShown()
+    {
+        using Process xwininfo = Process.Start(new ProcessStartInfo("xwininfo", ["-name", "console"])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        })!;
+        string output = xwininfo.StandardOutput.ReadToEnd();
+        xwininfo.WaitForExit();
+        return output.Contains("Map State: IsViewable");
     }
 
     /// <summary>

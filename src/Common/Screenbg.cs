@@ -61,6 +61,9 @@ namespace screenbg.Common
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool CloseHandle(IntPtr hObject);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern IntPtr GetConsoleWindow();
+
         // 结构体
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         public struct PROCESS_INFORMATION
@@ -232,21 +235,32 @@ namespace screenbg.Common
                 throw new Exception($"ffplay启动成功，但60秒内未找到窗口（可能RTSP地址无效）");
             }
 
-            // Init runs only after the player window exists.
-            Init();
-
-            if (!SetParent(targetWindow, programIntPtr))
+            try
             {
-                throw new Exception($"设置父窗口失败，错误码：{Marshal.GetLastWin32Error()}");
+                // Init runs only after the player window exists.
+                Init();
+
+                if (!SetParent(targetWindow, programIntPtr))
+                {
+                    throw new Exception($"设置父窗口失败，错误码：{Marshal.GetLastWin32Error()}");
+                }
+            }
+            catch
+            {
+                // A player that is not under the desktop window is not left running fullscreen.
+                KillAllProcessesByName("ffplay");
+                throw;
+            }
+            finally
+            {
+                // These handles come from CreateProcess and are owned here. Closing them does not
+                // stop ffplay.
+                CloseHandle(pi.hProcess);
+                CloseHandle(pi.hThread);
             }
 
-            // These handles come from CreateProcess and are owned here. Closing them does not stop
-            // ffplay.
-            CloseHandle(pi.hProcess);
-            CloseHandle(pi.hThread);
-
-            // Takes the first window of the console class, which need not belong to this process.
-            IntPtr consoleWindow = FindWindow("ConsoleWindowClass", null);
+            // Takes the console window of this process, not another program's.
+            IntPtr consoleWindow = GetConsoleWindow();
             if (consoleWindow != IntPtr.Zero)
             {
                 ShowWindow(consoleWindow, SW_HIDE);
