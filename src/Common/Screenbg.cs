@@ -271,11 +271,10 @@ namespace screenbg.Common
         private nint WaitForFfplayWindow()
         {
             IntPtr hWnd = IntPtr.Zero;
-            // This holds the deadline, 60 s from now, not a start time.
-            DateTime startTime = DateTime.Now.AddSeconds(60);
+            DateTime deadline = DateTime.Now.AddSeconds(60);
             int checkCounter = 0;
 
-            while (DateTime.Now < startTime)
+            while (DateTime.Now < deadline)
             {
                 // Exact title match against any process's window.
                 hWnd = FindWindow(null, "wallpaper");
