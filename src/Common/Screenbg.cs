@@ -20,7 +20,7 @@ namespace screenbg.Common
         /// <summary>
         /// Set only by Init and used as the new parent in SetScreen.
         /// </summary>
-        private nint programIntPtr = IntPtr.Zero;
+        private IntPtr programIntPtr = IntPtr.Zero;
         private const int SW_HIDE = 0;
         private const int SW_MAXIMIZE = 3;
         /// <summary>
@@ -207,7 +207,7 @@ namespace screenbg.Common
             }
 
             // Blocks for up to 60 s while polling.
-            nint targetWindow = WaitForFfplayWindow();
+            IntPtr targetWindow = WaitForFfplayWindow();
 
             // On timeout the started process is killed and its handles are closed before throwing.
             if (targetWindow == IntPtr.Zero)
@@ -268,7 +268,7 @@ namespace screenbg.Common
         }
 
         // 等待窗口
-        private nint WaitForFfplayWindow()
+        private IntPtr WaitForFfplayWindow()
         {
             IntPtr hWnd = IntPtr.Zero;
             DateTime deadline = DateTime.Now.AddSeconds(60);
