@@ -232,7 +232,7 @@ namespace screenbg.Common
                     if (pi.hProcess != IntPtr.Zero) CloseHandle(pi.hProcess);
                     if (pi.hThread != IntPtr.Zero) CloseHandle(pi.hThread);
                 }
-                throw new Exception($"ffplay启动成功，但60秒内未找到窗口（可能RTSP地址无效）");
+                throw new Exception("ffplay启动成功，但60秒内未找到窗口（可能RTSP地址无效）");
             }
 
             try
