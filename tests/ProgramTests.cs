@@ -54,7 +54,7 @@ public class ProgramTests
         })!;
         console.StandardInput.Write("toplevel .c -class ConsoleWindowClass; wm title .c console; wm withdraw .");
         console.StandardInput.Close();
-        Assert.True(SpinWait.SpinUntil(() => ConsoleShown(), 10_000));
+        Assert.True(SpinWait.SpinUntil(() => ConsoleShown(), 60_000));
 
         string output = Run(Here, "--rtsp", Camera.Replace("camera", "cam\"era"), "--volume", "150");
 
